@@ -9,16 +9,16 @@ namespace FindWise.Licensing;
 /// </summary>
 internal static class LicenseApi
 {
-    private const string BaseUrl = "https://license-api.example/prod";
+    internal const string BaseUrl = "https://license-api.example/prod";
     private const string PingUrl = "https://license-ping.example/prod/ping";
 
     private static readonly HttpClient Http = new();
 
     public static Task<ApiResult> ActivateAsync(string activationKey)
-        => PostStatusAsync($"{BaseUrl}/activate", activationKey, TimeSpan.FromSeconds(15));
+        => PostStatusAsync(Endpoint($"{BaseUrl}/activate"), activationKey, TimeSpan.FromSeconds(15));
 
     public static Task<ApiResult> LogoutAsync(string activationKey)
-        => PostStatusAsync($"{BaseUrl}/logout", activationKey, TimeSpan.FromSeconds(5));
+        => PostStatusAsync(Endpoint($"{BaseUrl}/logout"), activationKey, TimeSpan.FromSeconds(5));
 
     /// <summary>
     /// Only reachability and the status field are judged; a timeout or network error is reported as
@@ -29,13 +29,23 @@ internal static class LicenseApi
         try
         {
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            using var resp = await Http.GetAsync($"{PingUrl}", cts.Token);
+            using var resp = await Http.GetAsync(Endpoint(PingUrl), cts.Token);
             var body = await resp.Content.ReadAsStringAsync(cts.Token);
             return ParseStatus(body);
         }
         catch (TaskCanceledException) { return ApiResult.NoConnection; }
         catch (HttpRequestException) { return ApiResult.NoConnection; }
         catch { return ApiResult.BadResponse; }
+    }
+
+    /// <summary>
+    /// When FINDWISE_API_URL is set (such as http://127.0.0.1:5087), its scheme and host replace the
+    /// built-in ones and the path is kept; unset, the built-in URL stands.
+    /// </summary>
+    internal static string Endpoint(string url)
+    {
+        var host = Environment.GetEnvironmentVariable("FINDWISE_API_URL");
+        return string.IsNullOrWhiteSpace(host) ? url : host.TrimEnd('/') + new Uri(url).PathAndQuery;
     }
 
     // --- internals ---
