@@ -391,8 +391,8 @@ namespace FindWise
                 if ((TabFiles.IsChecked == true) && h.IsDirectory) continue;
                 if ((TabFolders.IsChecked == true) && !h.IsDirectory) continue;
 
-                var (kind, size) = FileDetails.Get(h.Path, h.IsDirectory);
-                _results.Add(new ResultRow(h.Name, h.Path, h.IsDirectory, kind, size, query.Trim()));
+                var (size, modified) = FileDetails.Get(h.Path, h.IsDirectory);
+                _results.Add(new ResultRow(h.Name, h.Path, h.IsDirectory, size, modified, query.Trim()));
             }
             IdlePanel.Visibility = Visibility.Collapsed;
             ResultsList.Visibility = Visibility.Visible;
