@@ -21,6 +21,7 @@ public class CatchUpTests
             [100] = @"C:\Archive\Projects",
             [101] = @"C:\Archive\Projects\Report",
             [102] = @"C:\Archive\Projects\summary.txt",
+            [103] = @"C:\Archive\Projects\my-report.doc",   // still found, but its last change is a delete
         };
         Change[] batch =
         [
@@ -30,19 +31,21 @@ public class CatchUpTests
             new(101, 100, "Report", false, 0x2),
             new(102, 100, "report.txt", false, RenameOld),
             new(102, 100, "summary.txt", false, RenameNew),
+            new(103, 100, "my-report.doc", false, 0x2),
             new(105, 100, "sport.txt", false, Delete),
+            new(103, 100, "my-report.doc", false, Delete),
         ];
 
         var summary = new CatchUpService(t.Db).ApplyChanges("C:", batch, 2000,
             frn => paths.TryGetValue(frn, out var p) ? (true, p, !p.Contains('.')) : (false, "", false));
 
-        Assert.Equal((2, 1, 2, 1), (summary.Added, summary.Removed, summary.Repathed, summary.Updated));
+        Assert.Equal((2, 2, 2, 1), (summary.Added, summary.Removed, summary.Repathed, summary.Updated));
         // One query whose trigrams reach every name in play.
         var hits = new SearchService(t.Db).Search("summary budget report.txt sport misreported").Hits;
         Assert.Contains(new SearchHit("summary.txt", @"C:\Archive\Projects\summary.txt", false, 3), hits);
         Assert.Contains(new SearchHit("budget.xlsx", @"C:\Archive\Projects\budget.xlsx", false, 3), hits);
         Assert.Contains(new SearchHit("misreported.txt", @"C:\Archive\Projects\misreported.txt", false, 3), hits);
-        Assert.DoesNotContain(hits, h => h.Name is "report.txt" or "sport.txt" || h.Path.StartsWith(@"C:\Projects"));
+        Assert.DoesNotContain(hits, h => h.Name is "report.txt" or "sport.txt" or "my-report.doc" || h.Path.StartsWith(@"C:\Projects"));
         Assert.Equal(2000, IndexQueries.GetJournalPositions(t.Db)["C:"].NextUsn);
     }
 
