@@ -66,13 +66,8 @@ internal sealed class CatchUpService
         foreach (var change in latest.Values)
         {
             var row = FindRow(tx, drive, change.Frn);
-            if (MftReader.IsDelete(change.Reason))
-            {
-                if (row is { } gone) { Remove(tx, gone.Id, gone.Name); summary.Removed++; }
-                continue;
-            }
-
-            var (found, path, isDir) = resolve(change.Frn);
+            // A delete needs no lookup: the item is gone either way.
+            var (found, path, isDir) = MftReader.IsDelete(change.Reason) ? (false, "", false) : resolve(change.Frn);
             if (!found)
             {
                 if (row is { } gone) { Remove(tx, gone.Id, gone.Name); summary.Removed++; }
