@@ -411,6 +411,13 @@ internal static class MftReader
 
         var sb = new StringBuilder(1024);
         uint len = NativeMethods.GetFinalPathNameByHandle(fileHandle, sb, (uint)sb.Capacity, 0);
+        // Too small a buffer gives back the size the path needs, terminating null included, so the
+        // call is made again with that room.
+        while (len > sb.Capacity)
+        {
+            sb = new StringBuilder((int)len);
+            len = NativeMethods.GetFinalPathNameByHandle(fileHandle, sb, (uint)sb.Capacity, 0);
+        }
         if (len == 0)
             return (false, "", false);
 
