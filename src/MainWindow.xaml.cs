@@ -411,9 +411,12 @@ namespace FindWise
             // IsIndexEmpty returns false on any database error, so a failed query gets the lighter
             // catch-up path with no overlay.
             bool heavyScan = IsIndexEmpty();
+            // Either kind of catch-up holds the full-scan flag and the Rebuild button, so a rebuild
+            // from the button or the tray can't write the index beside it.
+            _fullScanRunning = true;
+            RebuildButton.IsEnabled = false;
             if (heavyScan)
             {
-                _fullScanRunning = true;
                 Logger.Log("[scan-guard] Startup heavy scan (empty index) — flag SET");
                 StatusText.Text = "Building index for the first time…";
                 ShowScanOverlay("Building index for the first time…");
@@ -436,11 +439,13 @@ namespace FindWise
             }
             finally
             {
-                // The full-scan flag and overlay are cleared only if this method set them. The
-                // live watcher starts after catch-up even when catch-up throws.
+                // The flag and the button are released after either kind; the overlay is hidden
+                // only if this method showed it. The live watcher starts after catch-up even when
+                // catch-up throws.
+                _fullScanRunning = false;
+                RebuildButton.IsEnabled = true;
                 if (heavyScan)
                 {
-                    _fullScanRunning = false;
                     Logger.Log("[scan-guard] Startup heavy scan finished — flag CLEARED");
                     HideScanOverlay();
                 }
@@ -557,7 +562,7 @@ namespace FindWise
         private async void Rebuild_Click(object sender, RoutedEventArgs e)
         {
             // This flag also tells the live watcher that a full scan is under way. A second click
-            // while a rebuild or the first-run build is going returns here without doing anything.
+            // while a rebuild or the startup catch-up is going returns here without doing anything.
             if (_fullScanRunning) return;
             _fullScanRunning = true;
             Logger.Log("[scan-guard] Rebuild started — full scan flag SET");
