@@ -130,7 +130,7 @@ internal static class MftReader
     }
 
     private static SafeFileHandle OpenVolume(string path, uint access) =>
-        FindWise.Platform.NativeMethods.CreateFile(path,
+        NativeMethods.CreateFile(path,
             access,
             NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE,
             IntPtr.Zero,
@@ -160,7 +160,7 @@ internal static class MftReader
                     handle,
                     FSCTL_ENUM_USN_DATA,
                     inPtr, 24,
-                    outPtr, (uint)OutBufferSize,
+                    outPtr, OutBufferSize,
                     out uint bytesReturned,
                     IntPtr.Zero);
 
@@ -217,7 +217,7 @@ internal static class MftReader
                     string name = Marshal.PtrToStringUni(outPtr + offset + nameOffset, nameLength / 2)
                                  ?? "";
 
-                    bool isDir    = (attributes & 0x10) != 0;
+                    bool isDir    = (attributes & FILE_ATTRIBUTE_DIRECTORY) != 0;
 
                     // A repeated FRN overwrites the earlier entry, so the last one seen wins.
                     records[frn] = new MftRecord(frn, parentFrn, name, isDir);
@@ -269,7 +269,6 @@ internal static class MftReader
                 Marshal.WriteInt64(inBuf,  8,  0xFFFFFFFFL);    // ReasonMask: all reasons; ReturnOnlyOnClose: false
                 Marshal.WriteInt64(inBuf, 16,  0L);             // Timeout: 0
                 Marshal.WriteInt64(inBuf, 24,  0L);             // BytesToWaitFor: 0
-                Marshal.WriteInt64(inBuf, 32,  0L);
                 Marshal.WriteInt64(inBuf, 32,  (long)journalId);// UsnJournalID
 
                 if (!DeviceIoControl(handle, FSCTL_READ_USN_JOURNAL,
@@ -305,7 +304,7 @@ internal static class MftReader
                     short nameOff   = Marshal.ReadInt16(outBuf, off + 58);
 
                     string name = Marshal.PtrToStringUni(outBuf + off + nameOff, nameLen / 2) ?? "";
-                    bool   isDir = (attr & 0x10) != 0;
+                    bool   isDir = (attr & FILE_ATTRIBUTE_DIRECTORY) != 0;
 
                     changes.Add(new UsnChange(frn, parentFrn, name, isDir, reason));
                     off += recLen;
@@ -357,7 +356,7 @@ internal static class MftReader
             DeviceIoControl(
                 handle,
                 FSCTL_CREATE_USN_JOURNAL,
-                cdPtr, (uint)16,
+                cdPtr, 16,
                 IntPtr.Zero, 0,
                 out uint _, IntPtr.Zero);
         }
@@ -370,7 +369,7 @@ internal static class MftReader
 
     /// <summary>Open a volume handle for repeated path resolution. Caller must dispose.</summary>
     public static SafeFileHandle OpenVolumeForResolve(string driveLetter) =>
-        FindWise.Platform.NativeMethods.CreateFile($@"\\.\{driveLetter}",
+        NativeMethods.CreateFile($@"\\.\{driveLetter}",
             GENERIC_READ,
             NativeMethods.FILE_SHARE_READ | NativeMethods.FILE_SHARE_WRITE | FILE_SHARE_DELETE,
             IntPtr.Zero,
@@ -385,12 +384,12 @@ internal static class MftReader
     /// Caller must hold a valid open volume handle for the same drive.
     /// </summary>
     public static (bool Found, string Path, bool IsDirectory) ResolvePath(
-        Microsoft.Win32.SafeHandles.SafeFileHandle volumeHandle, ulong frn)
+        SafeFileHandle volumeHandle, ulong frn)
     {
         // The full 64-bit FRN, sequence bits included, is passed as the file ID.
-        var fileId = new FindWise.Platform.NativeMethods.FILE_ID_DESCRIPTOR
+        var fileId = new NativeMethods.FILE_ID_DESCRIPTOR
         {
-            dwSize = (uint)Marshal.SizeOf<FindWise.Platform.NativeMethods.FILE_ID_DESCRIPTOR>(),
+            dwSize = (uint)Marshal.SizeOf<NativeMethods.FILE_ID_DESCRIPTOR>(),
             Type   = 0,                        // FileIdType
             FileId = (long)frn,               // signed — bit cast preserves bit pattern
             _pad   = 0L
