@@ -308,7 +308,7 @@ namespace FindWise
 
         private void RefreshDriveTiles()
         {
-            var tiles = new System.Collections.Generic.List<DriveTileVm>();
+            var tiles = new List<DriveTileVm>();
             long totalItems = 0;
 
             foreach (var d in IndexQueries.GetDriveFileCounts(_db))
